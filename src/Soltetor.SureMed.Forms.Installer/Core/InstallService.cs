@@ -204,7 +204,7 @@ internal class InstallService
 
         using MemoryStream ms = new MemoryStream();
         using var fs = new FileStream(filepath, FileMode.Create, FileAccess.Write);
-        _ = Task.Run(async () => await downloadResult.Content.CopyToAsync(ms)).Result;
+        Task.Run(async () => await downloadResult.Content.CopyToAsync(ms)).Wait();
         ms.Position = 0;
         ms.WriteTo(fs);
 
