@@ -10,6 +10,9 @@ namespace UpdateApi;
 
 public static class Program
 {
+    private static readonly X509Certificate2 Certificate =
+        X509Certificate2.CreateFromPemFile(InBaseDirectory("UpdateApi.cer"), InBaseDirectory("UpdateApi.key"));
+
     public static void Main(string[] args)
     {
         Start(args[0]);
@@ -40,13 +43,12 @@ public static class Program
         {
             case "/suremedforms/getupdate":
                 body = ZipPackage();
-                using (var cert = X509Certificate2.CreateFromPemFile(InBaseDirectory("UpdateApi.cer"), InBaseDirectory("UpdateApi.key")))
-                using (var rsa = cert.GetRSAPrivateKey()!)
+                using (var rsa = Certificate.GetRSAPrivateKey()!)
                 {
                     response.AddHeader("Content-Disposition", "attachment; filename=SureMed.zip");
                     response.AddHeader("Content-MD5", Convert.ToBase64String(MD5.HashData(body)));
                     response.AddHeader("ContentSignature", Convert.ToBase64String(rsa.SignData(body, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)));
-                    response.AddHeader("SignatureCertThumbprint", cert.Thumbprint);
+                    response.AddHeader("SignatureCertThumbprint", Certificate.Thumbprint);
                 }
                 break;
             case "/diagnosis/ping":
