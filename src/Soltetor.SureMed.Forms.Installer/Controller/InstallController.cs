@@ -127,6 +127,8 @@ internal class InstallController
     private void RollbackCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
         Close();
+        if (e.Error != null)
+            _installException = new InstallException($"{_installException.Message}\r\nRollback failed. {e.Error.Message}", new AggregateException(_installException, e.Error));
         _mainWindow.OnInstallFinished(false, _installException);
     }
 

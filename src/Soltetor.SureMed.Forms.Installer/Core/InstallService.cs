@@ -262,7 +262,7 @@ internal class InstallService
         _logger.Info("Installing suremed service");
         var binPath = Path.Combine(_suremed2Path, "app", "Soltetor.SureMed.Forms.Web.exe");
         Process p = new Process();
-        p.StartInfo = new ProcessStartInfo("sc.exe", "create SureMedService start=delayed-auto binPath=" + binPath);
+        p.StartInfo = new ProcessStartInfo("sc.exe", ["create", "SureMedService", "start=delayed-auto", "binPath=\"" + binPath + "\""]);
         p.StartInfo.CreateNoWindow = true;
         p.StartInfo.UseShellExecute = false;
         p.Start();
