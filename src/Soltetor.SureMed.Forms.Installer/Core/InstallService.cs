@@ -29,9 +29,9 @@ internal class InstallService
     public void Rollback()
     {
         _logger.Warn("Performing rollback");
-        if (ServiceUtils.Exists("SureMedService"))
+        if (ServiceUtils.Exists(SUREMED_SERVICE_NAME))
         {
-            ServiceUtils.Stop("SureMedService", 15);
+            ServiceUtils.Stop(SUREMED_SERVICE_NAME, SERVICE_STATUS_UPDATE_TIMEOUT_DEFAULT);
             UninstallSureMedService();
         }
 
@@ -44,7 +44,7 @@ internal class InstallService
         if (!string.IsNullOrEmpty(_tomcatService))
         {
             ServiceUtils.SetStartType(_tomcatService, "auto");
-            ServiceUtils.Start(_tomcatService, 15);
+            ServiceUtils.Start(_tomcatService, SERVICE_STATUS_UPDATE_TIMEOUT_DEFAULT);
         }
 
         _logger.Warn("Rollback finished");
@@ -68,7 +68,7 @@ internal class InstallService
             CheckEmptyPath();
             CheckDiskSpace();
 
-            if (ServiceUtils.Exists("SureMedService"))
+            if (ServiceUtils.Exists(SUREMED_SERVICE_NAME))
             {
                 throw new Exception("SureMedService already exists.");
             }
@@ -152,7 +152,7 @@ internal class InstallService
 
         KillTomcatExecutable(idiomPath);
 
-        ServiceUtils.Stop(_tomcatService, 15);
+        ServiceUtils.Stop(_tomcatService, SERVICE_STATUS_UPDATE_TIMEOUT_DEFAULT);
         ServiceUtils.SetStartType(_tomcatService, "disabled");
     }
 
@@ -262,7 +262,7 @@ internal class InstallService
         _logger.Info("Installing suremed service");
         var binPath = Path.Combine(_suremed2Path, "app", "Soltetor.SureMed.Forms.Web.exe");
         Process p = new Process();
-        p.StartInfo = new ProcessStartInfo("sc.exe", ["create", "SureMedService", "start=delayed-auto", "binPath=\"" + binPath + "\""]);
+        p.StartInfo = new ProcessStartInfo("sc.exe", ["create", SUREMED_SERVICE_NAME, "start=delayed-auto", "binPath=\"" + binPath + "\""]);
         p.StartInfo.CreateNoWindow = true;
         p.StartInfo.UseShellExecute = false;
         p.Start();
@@ -274,7 +274,7 @@ internal class InstallService
     {
         _logger.Info("Uninstalling suremed service");
         Process p = new Process();
-        p.StartInfo = new ProcessStartInfo("sc.exe", "delete SureMedService");
+        p.StartInfo = new ProcessStartInfo("sc.exe", "delete " + SUREMED_SERVICE_NAME);
         p.StartInfo.CreateNoWindow = true;
         p.StartInfo.UseShellExecute = false;
         p.Start();
@@ -319,7 +319,7 @@ internal class InstallService
     private void UninstallTomcat(string suremed1Path)
     {
         _logger.Info("Removing Tomcat");
-        ServiceUtils.Stop(_tomcatService, 15);
+        ServiceUtils.Stop(_tomcatService, SERVICE_STATUS_UPDATE_TIMEOUT_DEFAULT);
 
         var tomcatUninstallBat = Directory.GetFiles(suremed1Path, "service.bat", SearchOption.AllDirectories).SingleOrDefault();
         if (string.IsNullOrWhiteSpace(tomcatUninstallBat)) throw new Exception("Unable to uninstall IdiomForms and Tomcat service.");
