@@ -132,12 +132,12 @@ internal static class ServiceUtils
 
     private static void WaitUntilNotDisabled(string serviceName, int timeout)
     {
-        Func<string, bool> isTomcatDisabled = p => new ServiceController(p).StartType == ServiceStartMode.Disabled;
-        for (var i = 0; isTomcatDisabled.Invoke(serviceName) && i < timeout; i++)
+        Func<string, bool> isServiceDisabled = p => new ServiceController(p).StartType == ServiceStartMode.Disabled;
+        for (var i = 0; isServiceDisabled.Invoke(serviceName) && i < timeout; i++)
         {
             _logger.Info($"Waiting for the startype of {serviceName} to NOT be disabled ({i})");
             Thread.Sleep(TimeSpan.FromSeconds(1));
         }
-        if (isTomcatDisabled.Invoke(serviceName)) throw new Exception($"Service {serviceName} is still disabled");
+        if (isServiceDisabled.Invoke(serviceName)) throw new Exception($"Service {serviceName} is still disabled");
     }
 }
