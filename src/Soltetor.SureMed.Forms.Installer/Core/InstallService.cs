@@ -75,7 +75,7 @@ internal class InstallService
         }
         catch (Exception ex)
         {
-            throw new PreInstallException($"{ex.Message}", ex);
+            throw new PreInstallException(ex.Message, ex);
         }
     }
 

@@ -90,7 +90,7 @@ public partial class InstallWindow : Window
     }
 
     // Forces window to stay on top
-    private void Window_PreviewLostKeyboardFocus(object sender, System.Windows.Input.KeyboardFocusChangedEventArgs e)
+    private void Window_PreviewLostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
     {
         ((Window)sender).Topmost = true;
     }
